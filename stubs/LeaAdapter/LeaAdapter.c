@@ -17,9 +17,8 @@
 #define VERSION_MINOR 4
 #define VERSION_PATCH 2
 
-typedef struct { char *mac; char *name; } LEAEthernetDevice;
-typedef struct { char *firmware; char *pib; } LEAPlcVersion;
-typedef struct { char *mac; char *product; } LEAPlcInfo;
+/* LEAEthernetDevice (mac, name), LEAPlcVersion (firmware, pib) and LEAPlcInfo (mac, product) alike. */
+typedef struct { char *first; char *second; } LEAStrings;
 typedef struct { char *mac; int tx; int rx; } LEAPlcPhyRate;
 
 /* One line of the network file: its fields, all kept as text. */
@@ -69,7 +68,7 @@ int LEAInitialize(void)
         return 0;
     char line[1024];
     int ok = 1;
-    while (ok && fgets(line, sizeof line, file))
+    while (fgets(line, sizeof line, file))
     {
         char *comment = strchr(line, '#');
         if (comment)
@@ -77,17 +76,13 @@ int LEAInitialize(void)
         entry e = { { NULL }, 0 };
         for (char *word = strtok(line, " \t\r\n"); word; word = strtok(NULL, " \t\r\n"))
         {
-            if (7 == e.count)
-            {
-                e.count++;
-                break;
-            }
-            e.field[e.count++] = word;
+            if (e.count < 7)
+                e.field[e.count] = word;
+            e.count++;
         }
         if (!e.count)
             continue;
-        ok = valid(&e);
-        if (!ok)
+        if (!(ok = valid(&e)))
             break;
         entries = realloc(entries, (entryCount + 1) * sizeof(entry));
         for (int f = 0; f < e.count; f++)
@@ -140,16 +135,14 @@ static entry *plc(const char *ethernetMac, const char *plcMac)
     return NULL;
 }
 
-int LEAGetLocalDevices(LEAEthernetDevice **devices, uint64_t *count)
+int LEAGetLocalDevices(LEAStrings **devices, uint64_t *count)
 {
-    if (!loaded)
-        return 0;
     *count = 0;
-    *devices = malloc((entryCount + 1) * sizeof(LEAEthernetDevice));
+    *devices = malloc((entryCount + 1) * sizeof(LEAStrings));
     for (size_t i = 0; i < entryCount; i++)
         if (is(&entries[i], "eth"))
         {
-            LEAEthernetDevice device = { strdup(entries[i].field[1]), strdup(entries[i].field[2]) };
+            LEAStrings device = { strdup(entries[i].field[1]), strdup(entries[i].field[2]) };
             (*devices)[(*count)++] = device;
         }
     return 1;
@@ -157,8 +150,6 @@ int LEAGetLocalDevices(LEAEthernetDevice **devices, uint64_t *count)
 
 int LEAGetPlcMacAddresses(const char *ethernetMac, int localOnly, char ***plcMacs, uint64_t *count)
 {
-    if (!loaded)
-        return 0;
     *count = 0;
     *plcMacs = malloc((entryCount + 1) * sizeof(char *));
     for (size_t i = 0; i < entryCount; i++)
@@ -168,26 +159,26 @@ int LEAGetPlcMacAddresses(const char *ethernetMac, int localOnly, char ***plcMac
     return 1;
 }
 
-int LEAGetPlcVersionInformation(const char *ethernetMac, const char *plcMac, LEAPlcVersion **version)
+/* Two fields of a listed plc's entry; 0 when it is not listed under ethernetMac. */
+static int plcFields(const char *ethernetMac, const char *plcMac, int first, int second, LEAStrings **out)
 {
     entry *e = plc(ethernetMac, plcMac);
     if (!e)
         return 0;
-    *version = malloc(sizeof(LEAPlcVersion));
-    (*version)->firmware = strdup(e->field[4]);
-    (*version)->pib = strdup(e->field[5]);
+    *out = malloc(sizeof(LEAStrings));
+    (*out)->first = strdup(e->field[first]);
+    (*out)->second = strdup(e->field[second]);
     return 1;
 }
 
-int LEAGetPlcInfoInformation(const char *ethernetMac, const char *plcMac, LEAPlcInfo **info)
+int LEAGetPlcVersionInformation(const char *ethernetMac, const char *plcMac, LEAStrings **version)
 {
-    entry *e = plc(ethernetMac, plcMac);
-    if (!e)
-        return 0;
-    *info = malloc(sizeof(LEAPlcInfo));
-    (*info)->mac = strdup(e->field[2]);
-    (*info)->product = strdup(e->field[6]);
-    return 1;
+    return plcFields(ethernetMac, plcMac, 4, 5, version);
+}
+
+int LEAGetPlcInfoInformation(const char *ethernetMac, const char *plcMac, LEAStrings **info)
+{
+    return plcFields(ethernetMac, plcMac, 2, 6, info);
 }
 
 int LEAGetPlcPhyRateInformation(const char *ethernetMac, const char *plcMac, LEAPlcPhyRate **phyRates, uint64_t *count)
