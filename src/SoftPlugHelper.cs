@@ -531,7 +531,7 @@ namespace MInfraIS2Agents.Helper
                         return retOp;
                     // A separate cursor is used so that ptr keeps the start of the block for
                     // FreeHGlobal in finally.
-                    IntPtr ptr2 = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = new IntPtr(ptr.ToInt64());
                     // Walks a contiguous array, where element i sits at ptr plus i times
                     // SizeOf(LEAEthernetDevice). If that size were 40 bytes and count were 3,
                     // reads would happen at offsets 0, 40 and 80.
@@ -539,13 +539,13 @@ namespace MInfraIS2Agents.Helper
                     {
                         // PtrToStructure copies every field into a new managed object, including
                         // marshalled strings, so the native element can be destroyed afterwards.
-                        LEAEthernetDevice device = (LEAEthernetDevice)Marshal.PtrToStructure(ptr2, typeof(LEAEthernetDevice));
+                        LEAEthernetDevice device = (LEAEthernetDevice)Marshal.PtrToStructure(cursor, typeof(LEAEthernetDevice));
                         devices.Add(device);
                         // DestroyStructure releases memory owned by the element's reference fields
                         // before the block itself is freed. The managed copy added above is
                         // unaffected.
-                        Marshal.DestroyStructure(ptr2, typeof(LEAEthernetDevice));
-                        ptr2 = new IntPtr(ptr2.ToInt64() + Marshal.SizeOf(typeof(LEAEthernetDevice)));
+                        Marshal.DestroyStructure(cursor, typeof(LEAEthernetDevice));
+                        cursor = new IntPtr(cursor.ToInt64() + Marshal.SizeOf(typeof(LEAEthernetDevice)));
                     }
                 }
                 catch (DllNotFoundException e)
@@ -639,18 +639,18 @@ namespace MInfraIS2Agents.Helper
                     // The block is an array of pointers, one per string, so the cursor steps by
                     // IntPtr.Size. Three entries in a 64-bit process are read at offsets 0, 8 and
                     // 16; in a 32-bit process, at 0, 4 and 8.
-                    IntPtr ptr2 = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = new IntPtr(ptr.ToInt64());
                     for (UInt64 i = 0; i < count; i++)
                     {
                         // Reads the string pointer stored at the cursor; the next line then copies
                         // the ANSI text it points to.
-                        IntPtr ptr3 = Marshal.ReadIntPtr(ptr2, 0);
-                        string mac = Marshal.PtrToStringAnsi(ptr3);
+                        IntPtr macPtr = Marshal.ReadIntPtr(cursor, 0);
+                        string mac = Marshal.PtrToStringAnsi(macPtr);
                         plcMacs.Add(mac);
                         // Each string buffer is freed as soon as it has been copied; the pointer
                         // array itself is freed in finally.
-                        Marshal.FreeHGlobal(ptr3);
-                        ptr2 = new IntPtr(ptr2.ToInt64() + IntPtr.Size);
+                        Marshal.FreeHGlobal(macPtr);
+                        cursor = new IntPtr(cursor.ToInt64() + IntPtr.Size);
                     }
                 }
                 catch (DllNotFoundException e)
@@ -914,15 +914,15 @@ namespace MInfraIS2Agents.Helper
                         return retOp;
                     // Same contiguous-array walk as EthernetDevices, stepping by the marshalled
                     // size of LEAPlcPhyRate for each element.
-                    IntPtr ptr2 = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = new IntPtr(ptr.ToInt64());
                     for (UInt64 i = 0; i < count; i++)
                     {
-                        LEAPlcPhyRate phyRate = (LEAPlcPhyRate)Marshal.PtrToStructure(ptr2, typeof(LEAPlcPhyRate));
+                        LEAPlcPhyRate phyRate = (LEAPlcPhyRate)Marshal.PtrToStructure(cursor, typeof(LEAPlcPhyRate));
                         phyRates.Add(phyRate);
                         // Frees the element's nested native fields once the managed copy has been
                         // added to the list.
-                        Marshal.DestroyStructure(ptr2, typeof(LEAPlcPhyRate));
-                        ptr2 = new IntPtr(ptr2.ToInt64() + Marshal.SizeOf(typeof(LEAPlcPhyRate)));
+                        Marshal.DestroyStructure(cursor, typeof(LEAPlcPhyRate));
+                        cursor = new IntPtr(cursor.ToInt64() + Marshal.SizeOf(typeof(LEAPlcPhyRate)));
                     }
                 }
                 catch (DllNotFoundException e)
