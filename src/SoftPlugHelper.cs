@@ -531,7 +531,7 @@ namespace MInfraIS2Agents.Helper
                         return retOp;
                     // A separate cursor is used so that ptr keeps the start of the block for
                     // FreeHGlobal in finally.
-                    IntPtr cursor = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = ptr;
                     // Walks a contiguous array, where element i sits at ptr plus i times
                     // SizeOf(LEAEthernetDevice). If that size were 40 bytes and count were 3,
                     // reads would happen at offsets 0, 40 and 80.
@@ -639,7 +639,7 @@ namespace MInfraIS2Agents.Helper
                     // The block is an array of pointers, one per string, so the cursor steps by
                     // IntPtr.Size. Three entries in a 64-bit process are read at offsets 0, 8 and
                     // 16; in a 32-bit process, at 0, 4 and 8.
-                    IntPtr cursor = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = ptr;
                     for (UInt64 i = 0; i < count; i++)
                     {
                         // Reads the string pointer stored at the cursor; the next line then copies
@@ -914,7 +914,7 @@ namespace MInfraIS2Agents.Helper
                         return retOp;
                     // Same contiguous-array walk as EthernetDevices, stepping by the marshalled
                     // size of LEAPlcPhyRate for each element.
-                    IntPtr cursor = new IntPtr(ptr.ToInt64());
+                    IntPtr cursor = ptr;
                     for (UInt64 i = 0; i < count; i++)
                     {
                         LEAPlcPhyRate phyRate = (LEAPlcPhyRate)Marshal.PtrToStructure(cursor, typeof(LEAPlcPhyRate));
