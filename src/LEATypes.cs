@@ -53,7 +53,7 @@ namespace MInfraIS2Agents.Helper
     /// <summary>
     /// Outcome of a plc upgrade
     /// </summary>
-    public enum UpgradeResult : int
+    public enum UpgradeResult
     {
         Success = 0,
         UnknownError = 1,
